@@ -367,7 +367,7 @@ internal static class Program
                 using var template = new Mat(image, new Rect(anchoredPadX, top,
                     image.Width - anchoredPadX * 2, image.Height - top - bottom));
                 using var result = searchImage.MatchTemplate(template, TemplateMatchModes.SqDiffNormed);
-                result.MinMaxLoc(out var minimum, out _);
+                result.MinMaxLoc(out double minimum, out _);
                 var confidence = (float)(1 - minimum);
                 if (confidence > best.GetValueOrDefault(id))
                     best[id] = confidence;

@@ -156,7 +156,7 @@ internal sealed class ItemNameReader
         return second?.Id == null && first != null && first.Confidence > (second?.Confidence ?? 0) ? first : second ?? first;
     }
 
-    private Evidence? Read(Mat image, Rectangle area, float scale, bool tooltip, string? preferred, bool clean = false, bool accurate = false)
+    private Evidence? Read(Mat image, Rectangle area, float scale, bool tooltip, string? preferred = null, bool clean = false, bool accurate = false)
     {
         area = Rectangle.Intersect(area, new Rectangle(0, 0, image.Width, image.Height));
         if (area.Width < 12 || area.Height < 6) return null;

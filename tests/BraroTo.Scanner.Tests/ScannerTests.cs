@@ -1,0 +1,57 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Xunit;
+
+public class ScannerTests
+{
+    private static readonly string Data = Path.Combine(Path.GetDirectoryName(Scanner.Program)!, "data");
+
+    private static string Icon(Scanner scanner, string name) => Path.Combine(scanner.Icons, Scanner.Ids[name] + ".png");
+
+    private static void AssertFound(JsonElement answer, string name, string source)
+    {
+        Assert.True(answer.GetProperty("found").GetBoolean(), answer.ToString());
+        Assert.Equal(Scanner.Ids[name], answer.GetProperty("itemId").GetString());
+        Assert.Equal(source, answer.GetProperty("source").GetString());
+    }
+
+    [Fact]
+    public void Start_answers_ready_and_unpacks_the_icons_once()
+    {
+        string cache, icons;
+        using (var scanner = new Scanner())
+        {
+            Assert.True(scanner.Ready.GetProperty("ok").GetBoolean());
+            Assert.Equal("RatEye", scanner.Ready.GetProperty("engine").GetString());
+            Assert.Equal(0, scanner.Ready.GetProperty("icons").GetInt32());
+            (cache, icons) = (scanner.Cache, scanner.Icons);
+            Assert.True(File.Exists(Path.Combine(icons, ".complete")));
+            Assert.Equal(Scanner.Ids.Values.Order(), Directory.GetFiles(icons, "*.png").Select(Path.GetFileNameWithoutExtension).Order());
+            Assert.Equal(0, scanner.Exit());
+        }
+        // The next start takes the unpacked icons as they are.
+        File.Delete(Directory.GetFiles(icons, "*.png")[0]);
+        using var again = new Scanner(cache);
+        Assert.True(again.Ready.GetProperty("ok").GetBoolean());
+        Assert.Equal(Scanner.Ids.Count - 1, Directory.GetFiles(again.Icons, "*.png").Length);
+    }
+
+    [Fact]
+    public void Wrong_arguments_exit_with_2()
+    {
+        using var noCache = new Scanner(null, $"{Environment.ProcessId}");
+        Assert.Equal(2, noCache.Exit());
+        using var noProcessId = new Scanner(null, "app", "cache");
+        Assert.Equal(2, noProcessId.Exit());
+    }
+
+    [Fact]
+    public void Parent_exit_ends_the_scanner()
+    {
+        using var parent = Process.Start("sleep", "60");
+        using var scanner = new Scanner(null, $"{parent.Id}", Directory.CreateTempSubdirectory("scanner-").FullName);
+        Assert.True(scanner.Read().GetProperty("ok").GetBoolean());
+        parent.Kill();
+        Assert.True(scanner.Exited(10000));
+    }
+}
