@@ -54,4 +54,31 @@ public class ScannerTests
         parent.Kill();
         Assert.True(scanner.Exited(10000));
     }
+
+    // An inspection window: the marker at (40, 50), the item's name in light text to its right.
+    private static Screen Inspection()
+    {
+        var window = new Screen(800, 200);
+        window.Marker(Path.Combine(Data, "inspection-marker.png"), 40, 50);
+        window.Write("Factory emergency exit key", 100, 51, 14);
+        return window;
+    }
+
+    [Fact]
+    public void Name_request_reads_the_title_beside_the_marker()
+    {
+        using var scanner = new Scanner();
+        using var window = Inspection();
+        AssertFound(scanner.Send("name", window, 64, 74), "Factory emergency exit key", "inspection_title");
+    }
+
+    [Fact]
+    public void Name_request_far_from_the_marker_answers_marker_not_found()
+    {
+        using var scanner = new Scanner();
+        using var window = Inspection();
+        var answer = scanner.Send("probe", window, 400, 150);
+        Assert.False(answer.GetProperty("found").GetBoolean());
+        Assert.Equal("marker_not_found", answer.GetProperty("reason").GetString());
+    }
 }
