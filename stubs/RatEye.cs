@@ -216,7 +216,7 @@ namespace RatEye.Processing
                     if (template.Width > search.Width || template.Height > search.Height)
                         continue;
                     using var result = search.MatchTemplate(template, TemplateMatchModes.CCoeffNormed, mask);
-                    // A window without contrast has no correlation.
+                    // A window without contrast has no correlation; confidences stay within 0..1.
                     Cv2.PatchNaNs(result, 0);
                     Cv2.Min(result, 1, result);
                     result.MinMaxLoc(out _, out double confidence, out _, out Point at);

@@ -81,4 +81,47 @@ public class ScannerTests
         Assert.False(answer.GetProperty("found").GetBoolean());
         Assert.Equal("marker_not_found", answer.GetProperty("reason").GetString());
     }
+
+    [Fact]
+    public void Warm_loads_every_reference_icon_unless_the_scale_is_out_of_range()
+    {
+        using var scanner = new Scanner();
+        Assert.Equal(0, scanner.Send(new { kind = "warm", scale = 20 }).GetProperty("icons").GetInt32());
+        using var provenance = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(Data, "provenance.json")));
+        Assert.Equal(provenance.RootElement.GetProperty("icons").GetProperty("count").GetInt32(),
+            scanner.Send(new { kind = "warm", scale = 1 }).GetProperty("icons").GetInt32());
+    }
+
+    [Theory]
+    [InlineData(1f)]
+    [InlineData(1.5f)]
+    public void Icon_request_identifies_the_hovered_item_by_image(float scale)
+    {
+        using var scanner = new Scanner();
+        foreach (var (name, rotated, width, height) in new[] { ("5L propane tank", false, 2, 2), ("Salewa first aid kit", true, 2, 1) })
+        {
+            using var screen = new Screen(540, 340, scale);
+            screen.Grid(5, 3);
+            screen.Item(Icon(scanner, "Army bandage"), 0, 0);
+            screen.Item(Icon(scanner, name), 1, 1, hovered: true, rotated);
+            var answer = scanner.Send("icon", screen, screen.Cell(2) - 10, screen.Cell(2) - 10);
+            Assert.Equal("image", answer.GetProperty("evidence").GetString());
+            AssertFound(answer, name, "inventory_full_footprint");
+            Assert.Equal(rotated, answer.GetProperty("rotated").GetBoolean());
+            int[] item = [screen.Cell(1), screen.Cell(1), screen.Cell(1 + width), screen.Cell(1 + height)];
+            Assert.All(answer.GetProperty("target").EnumerateArray().Zip(item), edge => Assert.InRange(edge.First.GetInt32() - edge.Second, -2, 2));
+        }
+    }
+
+    [Fact]
+    public void Icon_request_on_an_empty_cell_answers_item_not_located()
+    {
+        using var scanner = new Scanner();
+        using var screen = new Screen(300, 160);
+        screen.Grid(4, 2);
+        screen.Item(Icon(scanner, "Army bandage"), 0, 0);
+        var answer = scanner.Send("icon", screen, screen.Cell(2) + 30, screen.Cell(1) + 30);
+        Assert.False(answer.GetProperty("found").GetBoolean());
+        Assert.Equal("item_not_located", answer.GetProperty("reason").GetString());
+    }
 }
