@@ -124,4 +124,42 @@ public class ScannerTests
         Assert.False(answer.GetProperty("found").GetBoolean());
         Assert.Equal("item_not_located", answer.GetProperty("reason").GetString());
     }
+
+    [Fact]
+    public void Icon_request_identifies_items_by_name()
+    {
+        using var scanner = new Scanner();
+        using var screen = new Screen(600, 240);
+        screen.Grid(8, 3);
+        screen.Item(Icon(scanner, "Salewa first aid kit"), 0, 0);
+        screen.Label("Salewa", 0, 0);
+        screen.Item(Icon(scanner, "5L propane tank"), 2, 0);
+        screen.Label("Bandage", 2, 0);
+        screen.Item(null, 5, 0, hovered: true);
+        screen.Label("Factory", 5, 0);
+        screen.Item(Icon(scanner, "Army bandage"), 7, 2);
+        screen.Tooltip("Army bandage", screen.Cell(7) - 200, screen.Cell(2) + 40);
+
+        AssertFound(scanner.Send("icon", screen, screen.Cell(7) + 30, screen.Cell(2) + 40), "Army bandage", "tooltip_name");
+        AssertFound(scanner.Send("icon", screen, screen.Cell(0) + 30, screen.Cell(1)), "Salewa first aid kit", "inventory_label");
+        // By the edge of the hovered slot the label is read across the whole highlighted cell, whose size picks the key.
+        AssertFound(scanner.Send("icon", screen, screen.Cell(5) + 3, screen.Cell(0) + 30), "Factory emergency exit key", "inventory_label_geometry");
+        // Two bandages share the label; the image shows the propane tank.
+        var conflict = scanner.Send("icon", screen, screen.Cell(3), screen.Cell(1));
+        Assert.False(conflict.GetProperty("found").GetBoolean());
+        Assert.Equal("name_image_conflict", conflict.GetProperty("source").GetString());
+    }
+
+    [Fact]
+    public void Unknown_kind_answers_an_error_and_invalid_dimensions_end_the_scanner()
+    {
+        using var scanner = new Scanner();
+        var unknown = scanner.Send(new { kind = "scan", width = 8, height = 8, scale = 1, length = 256 }, new byte[256]);
+        Assert.False(unknown.GetProperty("ok").GetBoolean());
+        Assert.Contains("Unknown request", unknown.GetProperty("error").GetString());
+        Assert.True(scanner.Send(new { kind = "warm", scale = 0 }).GetProperty("ok").GetBoolean());
+        var invalid = scanner.Send(new { kind = "icon", width = 4, height = 8, scale = 1, length = 128 });
+        Assert.False(invalid.GetProperty("ok").GetBoolean());
+        Assert.Equal(1, scanner.Exit());
+    }
 }
