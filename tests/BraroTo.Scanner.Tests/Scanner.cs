@@ -43,9 +43,9 @@ internal sealed class Scanner : IDisposable
         return Read();
     }
 
-    public JsonElement Send(string kind, Screen screen, int x, int y) => Send(new
+    public JsonElement Send(string kind, Screen screen, int x, int y, bool rotate = true) => Send(new
     {
-        kind, screen.Width, screen.Height, CursorX = x, CursorY = y, screen.Scale, Length = screen.Width * screen.Height * 4
+        kind, screen.Width, screen.Height, CursorX = x, CursorY = y, screen.Scale, Length = screen.Width * screen.Height * 4, rotate
     }, screen.Pixels());
 
     public JsonElement Read() => JsonDocument.Parse(process.StandardOutput.ReadLine() ?? "null").RootElement;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Text.Json;
 using Xunit;
 
@@ -34,6 +35,32 @@ public class ScannerTests
         using var again = new Scanner(cache);
         Assert.True(again.Ready.GetProperty("ok").GetBoolean());
         Assert.Equal(Scanner.Ids.Count - 1, Directory.GetFiles(again.Icons, "*.png").Length);
+    }
+
+    [Fact]
+    public void Start_refuses_an_icon_archive_with_an_unchecked_name()
+    {
+        // A copy of the program whose icons.zip holds a file outside <24 hex digits>.png.
+        var program = Directory.CreateTempSubdirectory("scanner-program-").FullName;
+        var built = Path.GetDirectoryName(Scanner.Program)!;
+        foreach (var file in Directory.GetFiles(built))
+            File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
+        File.CreateSymbolicLink(Path.Combine(program, "runtimes"), Path.Combine(built, "runtimes"));
+        var data = Directory.CreateDirectory(Path.Combine(program, "data")).FullName;
+        foreach (var entry in Directory.GetFileSystemEntries(Data).Where(entry => Path.GetFileName(entry) != "icons.zip"))
+            File.CreateSymbolicLink(Path.Combine(data, Path.GetFileName(entry)), entry);
+        using (var archive = ZipFile.Open(Path.Combine(data, "icons.zip"), ZipArchiveMode.Create))
+            archive.CreateEntry("../" + Scanner.Ids.Values.First() + ".png");
+
+        var cache = Directory.CreateTempSubdirectory("scanner-").FullName;
+        using var scanner = Process.Start(new ProcessStartInfo(Path.Combine(program, "BraroTo.Scanner"), [$"{Environment.ProcessId}", cache])
+        {
+            RedirectStandardOutput = true
+        })!;
+        Assert.Contains("Invalid icon archive", scanner.StandardOutput.ReadLine());
+        Assert.True(scanner.WaitForExit(30000));
+        Assert.Equal(1, scanner.ExitCode);
+        Assert.Empty(Directory.GetFiles(cache, ".complete", SearchOption.AllDirectories));
     }
 
     [Fact]
@@ -133,6 +160,8 @@ public class ScannerTests
         screen.Grid(8, 3);
         screen.Item(Icon(scanner, "Salewa first aid kit"), 0, 0);
         screen.Label("Salewa", 0, 0);
+        screen.Item(Icon(scanner, "Factory map"), 1, 0, rotated: true);
+        screen.Label("Factory", 1, 0);
         screen.Item(Icon(scanner, "5L propane tank"), 2, 0);
         screen.Label("Bandage", 2, 0);
         screen.Item(null, 5, 0, hovered: true);
@@ -144,6 +173,8 @@ public class ScannerTests
         AssertFound(scanner.Send("icon", screen, screen.Cell(0) + 30, screen.Cell(1)), "Salewa first aid kit", "inventory_label");
         // By the edge of the hovered slot the label is read across the whole highlighted cell, whose size picks the key.
         AssertFound(scanner.Send("icon", screen, screen.Cell(5) + 3, screen.Cell(0) + 30), "Factory emergency exit key", "inventory_label_geometry");
+        // Unless rotated icons are scanned, only the label's candidates, turned, are matched against the rotated map.
+        AssertFound(scanner.Send("icon", screen, screen.Cell(1) + 30, screen.Cell(1), rotate: false), "Factory map", "inventory_label_image");
         // Two bandages share the label; the image shows the propane tank.
         var conflict = scanner.Send("icon", screen, screen.Cell(3), screen.Cell(1));
         Assert.False(conflict.GetProperty("found").GetBoolean());
