@@ -152,8 +152,6 @@ internal sealed class Screen : IDisposable
         return pixels;
     }
 
-    public void Save(string path) => bitmap.Save(path);
-
     public void Dispose()
     {
         graphics.Dispose();
