@@ -107,8 +107,8 @@ internal sealed class Screen : IDisposable
     public void Item(string? icon, int column, int row, bool hovered = false, bool rotated = false)
     {
         using var image = icon is null ? new Bitmap(64, 64) : new Bitmap(icon);
-        using (var picture = Graphics.FromImage(image))
-            if (icon is null)
+        if (icon is null)
+            using (var picture = Graphics.FromImage(image))
                 picture.FillEllipse(Brushes.Orange, 8, 24, 48, 34);
         if (rotated)
             image.RotateFlip(RotateFlipType.Rotate90FlipNone);
