@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Diagnostics;
@@ -13,8 +12,6 @@ using RatStash;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using BitmapConverter = OpenCvSharp.Extensions.BitmapConverter;
-using ContourRetrievalModes = OpenCvSharp.RetrievalModes;
-using ContourApproximationModes = OpenCvSharp.ContourApproximationModes;
 using Icon = RatEye.Processing.Icon;
 using Point = OpenCvSharp.Point;
 
@@ -394,7 +391,7 @@ internal static class Program
         Cv2.MorphologyEx(mask, mask, MorphTypes.Close, kernel);
         var cell = 63f * request.Scale;
         var point = new Point(request.CursorX, request.CursorY);
-        foreach (var blob in mask.FindContoursAsArray(ContourRetrievalModes.External, ContourApproximationModes.ApproxSimple)
+        foreach (var blob in mask.FindContoursAsArray(RetrievalModes.External, ContourApproximationModes.ApproxSimple)
             .Select(Cv2.BoundingRect).OrderByDescending(b => (long)b.Width * b.Height))
         {
             if (!blob.Contains(point)) continue;
@@ -423,7 +420,7 @@ internal static class Program
         Cv2.MorphologyEx(mask, mask, MorphTypes.Close, kernel);
         var cell = 63f * request.Scale;
         var point = new Point(request.CursorX, request.CursorY);
-        foreach (var blob in mask.FindContoursAsArray(ContourRetrievalModes.External, ContourApproximationModes.ApproxSimple)
+        foreach (var blob in mask.FindContoursAsArray(RetrievalModes.External, ContourApproximationModes.ApproxSimple)
             .Select(Cv2.BoundingRect).OrderBy(b => b.Width * b.Height))
         {
             if (!blob.Contains(point)) continue;
@@ -577,7 +574,7 @@ internal static class Program
                 ProcessingConfig = new()
                 {
                     Scale = scale,
-                    Language = RatStash.Language.English,
+                    Language = Language.English,
                     UseCache = cache,
                     IconConfig = new()
                     {
@@ -658,7 +655,7 @@ internal static class Program
         using var color = BitmapConverter.ToMat(bitmap);
         using var hsv = color.CvtColor(ColorConversionCodes.BGR2HSV_FULL);
         using var mask = hsv.InRange(new(0, 0, 80), new(255, 3, 100));
-        var contours = mask.FindContoursAsArray(ContourRetrievalModes.External, ContourApproximationModes.ApproxSimple);
+        var contours = mask.FindContoursAsArray(RetrievalModes.External, ContourApproximationModes.ApproxSimple);
         var rectangles = contours.Select(Cv2.BoundingRect).ToArray();
         return new
         {
