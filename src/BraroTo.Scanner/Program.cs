@@ -30,7 +30,7 @@ internal static class Program
     private static RatStash.Database Database = null!;
     private static string Data = "", Icons = "", Cache = "";
     private static Bitmap Marker = null!;
-    private static ItemNameReader TextNames = null!;
+    private static ItemNameReader NameReader = null!;
     private static RatEyeEngine NameEngine = null!, GridEngine = null!;
     private static float NameScale, GridScale;
     private static int IconCount, ExpectedIconCount;
@@ -53,7 +53,7 @@ internal static class Program
             Data = Path.Combine(AppContext.BaseDirectory, "data");
             var infos = JsonSerializer.Deserialize<ItemInfo[]>(File.ReadAllBytes(Path.Combine(Data, "items.json")), Json)!;
             MaxFootprintSlots = infos.Max(i => Math.Max(i.Width, i.Height));
-            TextNames = new([.. infos.Select(i => new ItemNameReader.Entry(i.Id, i.Name, i.ShortName, i.Width, i.Height))],
+            NameReader = new([.. infos.Select(i => new ItemNameReader.Entry(i.Id, i.Name, i.ShortName, i.Width, i.Height))],
                 Path.Combine(Data, "traineddata"));
             Database = Database.FromItems([.. infos.Select(i => new Item { Id = i.Id, Name = i.Name, ShortName = i.ShortName })]);
             using (var markerFile = new Bitmap(Path.Combine(Data, "inspection-marker.png")))
@@ -80,7 +80,7 @@ internal static class Program
                     {
                         if (float.IsFinite(request.Scale) && request.Scale is >= .25f and <= 8)
                             _ = IconEngine(true, true, request.Scale);
-                        TextNames.Warm();
+                        NameReader.Warm();
                         Reply(new { Ok = true, Icons = IconCount });
                         continue;
                     }
@@ -107,21 +107,21 @@ internal static class Program
                                     Confidence = inspection.MarkerConfidence });
                                 continue;
                             }
-                            TextNames.Begin();
-                            var text = TextNames.Inspection(bitmap, marker.X, marker.Y, size, request.Scale);
+                            NameReader.Begin();
+                            var text = NameReader.Inspection(bitmap, marker.X, marker.Y, size, request.Scale);
                             Reply(new { Ok = true, Found = text?.Id is not null, ItemId = text?.Id,
                                 Confidence = text?.Confidence ?? 0, Text = text?.Text,
                                 Source = "inspection_title", Evidence = "name",
-                                Diagnostics = new { MarkerConfidence = inspection.MarkerConfidence, NameReadings = TextNames.Readings } });
+                                Diagnostics = new { MarkerConfidence = inspection.MarkerConfidence, NameReadings = NameReader.Readings } });
                         }
                         else if (request.Kind == "icon")
                         {
                             var engine = IconEngine(request.Rotate, request.Cache, request.Scale);
-                            TextNames.Begin();
+                            NameReader.Begin();
                             var (icon, stage, pipelineFootprint) = LocateTarget(bitmap, request, engine);
                             var highlightFootprint = pipelineFootprint is Rectangle highlight
                                 ? new[] { highlight.Left, highlight.Top, highlight.Right, highlight.Bottom } : null;
-                            var tooltip = TextNames.Tooltip(bitmap, request.CursorX, request.CursorY, request.Scale, icon?.Item?.Id);
+                            var tooltip = NameReader.Tooltip(bitmap, request.CursorX, request.CursorY, request.Scale, icon?.Item?.Id);
                             var gridArea = GridArea(bitmap, request) ?? pipelineFootprint;
                             if (icon is not null)
                             {
@@ -131,20 +131,20 @@ internal static class Program
                             }
                             if (tooltip?.Id is null && tooltip?.Source != "name_reading_conflict" && gridArea is Rectangle labelArea)
                             {
-                                tooltip = TextNames.Label(bitmap, labelArea, request.Scale, icon?.Item?.Id) ?? tooltip;
+                                tooltip = NameReader.Label(bitmap, labelArea, request.Scale, icon?.Item?.Id) ?? tooltip;
                             }
                             if (tooltip?.Source == "name_reading_conflict")
                             {
                                 Reply(new { Ok = true, Found = false, Source = tooltip.Source,
                                     Highlight = highlightFootprint,
-                                    Diagnostics = new { Scale = request.Scale, NameReadings = TextNames.Readings } });
+                                    Diagnostics = new { Scale = request.Scale, NameReadings = NameReader.Readings } });
                                 continue;
                             }
                             if (tooltip is not null && tooltip.Id is null && gridArea is Rectangle labelGeometry)
-                                tooltip = TextNames.NarrowByGeometry(tooltip, labelGeometry, request.Scale, request.Rotate);
+                                tooltip = NameReader.NarrowByGeometry(tooltip, labelGeometry, request.Scale, request.Rotate);
                             if (tooltip is not null && tooltip.Id is null && gridArea is Rectangle namedArea)
                             {
-                                var named = MatchNamedIcon(bitmap, namedArea, TextNames.Family(tooltip), engine);
+                                var named = MatchNamedIcon(bitmap, namedArea, NameReader.Family(tooltip), engine);
                                 if (named.Id is not null)
                                     tooltip = tooltip with { Id = named.Id, Confidence = named.Confidence, Source = "inventory_label_image" };
                             }
@@ -156,18 +156,18 @@ internal static class Program
                                     Evidence = "name",
                                     Target = gridArea is Rectangle a ? new[] { a.Left, a.Top, a.Right, a.Bottom } : null,
                                     Highlight = highlightFootprint,
-                                    Diagnostics = new { Scale = request.Scale, IconCount, NameReadings = TextNames.Readings,
+                                    Diagnostics = new { Scale = request.Scale, IconCount, NameReadings = NameReader.Readings,
                                         ImageItemId = icon?.Item?.Id, ImageConfidence = icon?.DetectionConfidence } });
                                 continue;
                             }
                             if (tooltip is not null)
                             {
                                 string? imageItemId = icon?.Item?.Id;
-                                if (imageItemId is not null && !TextNames.Family(tooltip).Any(candidate => candidate.Id == imageItemId))
+                                if (imageItemId is not null && !NameReader.Family(tooltip).Any(candidate => candidate.Id == imageItemId))
                                 {
                                     Reply(new { Ok = true, Found = false, Source = "name_image_conflict",
                                         Highlight = highlightFootprint,
-                                        Diagnostics = new { Scale = request.Scale, IconCount, NameReadings = TextNames.Readings,
+                                        Diagnostics = new { Scale = request.Scale, IconCount, NameReadings = NameReader.Readings,
                                             ImageItemId = imageItemId, ImageConfidence = icon!.DetectionConfidence } });
                                     continue;
                                 }
@@ -176,7 +176,7 @@ internal static class Program
                             {
                                 Reply(new { Ok = true, Found = false, Reason = "item_not_located",
                                     Highlight = highlightFootprint,
-                                    Diagnostics = new { Match = HighlightDiagnostics(bitmap, request), NameReadings = TextNames.Readings } });
+                                    Diagnostics = new { Match = HighlightDiagnostics(bitmap, request), NameReadings = NameReader.Readings } });
                             }
                             else
                             {
@@ -185,7 +185,7 @@ internal static class Program
                                     ItemId = item?.Id, Confidence = icon.DetectionConfidence, Rotated = icon.Rotated,
                                     Source = stage, Evidence = "image", Target = TargetBounds(icon),
                                     Highlight = highlightFootprint,
-                                    Diagnostics = new { Scale = request.Scale, IconCount, NameReadings = TextNames.Readings } });
+                                    Diagnostics = new { Scale = request.Scale, IconCount, NameReadings = NameReader.Readings } });
                             }
                         }
                         else
@@ -371,7 +371,7 @@ internal static class Program
             }
         }
         var ranked = best.OrderByDescending(s => s.Value).ToArray();
-        TextNames.Readings.Add(new
+        NameReader.Readings.Add(new
         {
             Source = "named_visual",
             Candidates = ranked.Select(s => new { s.Key, Confidence = s.Value }).ToArray()
@@ -428,10 +428,10 @@ internal static class Program
             var height = (int)Math.Round(blob.Height / cell);
             // A two-cell-wide footprint may render its artwork with only 0.75 of a grid-cell
             // height; other footprints keep the square-cell requirement.
-            var tallArtworkPack = width == 2 && Math.Abs(blob.Height - cell * .75) < cell * .1;
+            var shortArtwork = width == 2 && Math.Abs(blob.Height - cell * .75) < cell * .1;
             if (width < 1 || height < 1 || width > MaxFootprintSlots || height > MaxFootprintSlots
                 || Math.Abs(blob.Width - width * cell) > cell * .13
-                || !tallArtworkPack && Math.Abs(blob.Height - height * cell) > cell * .13)
+                || !shortArtwork && Math.Abs(blob.Height - height * cell) > cell * .13)
                 continue;
             using var filled = new Mat(mask, blob);
             if (Cv2.CountNonZero(filled) < blob.Width * blob.Height * .25)
@@ -630,13 +630,13 @@ internal static class Program
         var temporary = destination + "." + Guid.NewGuid().ToString("N");
         Directory.CreateDirectory(temporary);
         using (var zip = ZipFile.OpenRead(archive))
-            foreach (var item in zip.Entries)
+            foreach (var entry in zip.Entries)
             {
-                var name = item.Name;
-                if (item.FullName != name || name.Length != 28 || !name.EndsWith(".png")
+                var name = entry.Name;
+                if (entry.FullName != name || name.Length != 28 || !name.EndsWith(".png")
                     || !name[..24].All(Uri.IsHexDigit))
                     throw new InvalidDataException("Invalid icon archive");
-                item.ExtractToFile(Path.Combine(temporary, name));
+                entry.ExtractToFile(Path.Combine(temporary, name));
             }
         File.WriteAllText(Path.Combine(temporary, ".complete"), hash);
         if (!Directory.Exists(destination))
