@@ -95,8 +95,7 @@ internal static class Program
                         using var bitmap = Bitmap24(bytes, request.Width, request.Height);
                         if (request.Kind is "name" or "probe")
                         {
-                            var name = Names(request.Scale);
-                            var inspection = name.NewInspection(bitmap);
+                            var inspection = Names(request.Scale).NewInspection(bitmap);
                             var marker = inspection.MarkerPosition;
                             var size = (int)(Marker.Width * (48f / 63f) * request.Scale);
                             var near = Math.Abs(marker.X + size / 2 - request.CursorX) <= 30 * request.Scale
@@ -341,8 +340,7 @@ internal static class Program
         foreach (System.Collections.DictionaryEntry size in staticIcons)
         foreach (System.Collections.DictionaryEntry entry in (System.Collections.IDictionary)size.Value!)
         {
-            var key = (string)entry.Key;
-            var id = Path.GetFileNameWithoutExtension(key);
+            var id = Path.GetFileNameWithoutExtension((string)entry.Key);
             if (!candidates.Any(c => c.Id == id))
                 continue;
             var image = (Mat)entry.Value!;
