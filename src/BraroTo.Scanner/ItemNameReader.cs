@@ -1,8 +1,5 @@
-using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
