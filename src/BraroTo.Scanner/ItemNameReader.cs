@@ -13,7 +13,7 @@ internal sealed class ItemNameReader
     internal sealed record Evidence(string? Id, string Text, float Confidence, string Source, int[] Bounds, string[] Candidates, int Votes = 1);
 
     private readonly Entry[] items;
-    private readonly Dictionary<string, Entry[]> full;
+    private readonly Dictionary<string, Entry[]> fullNames;
     private readonly Dictionary<string, Entry[]> shortNames;
     private readonly string data;
 
@@ -27,7 +27,7 @@ internal sealed class ItemNameReader
     {
         items = entries;
         data = trainedData;
-        full = Index(entries, entry => entry.Name);
+        fullNames = Index(entries, entry => entry.Name);
         shortNames = Index(entries, entry => entry.ShortName);
     }
 
@@ -118,9 +118,9 @@ internal sealed class ItemNameReader
     private Entry[]? FullName(string text)
     {
         var key = NumericKey(text);
-        if (full.TryGetValue(key, out var exact)) return exact;
+        if (fullNames.TryGetValue(key, out var exact)) return exact;
         var digits = string.Join("/", Regex.Matches(key, @"\d+").Select(m => m.Value));
-        var near = full.Where(p => string.Join("/", Regex.Matches(p.Key, @"\d+").Select(m => m.Value)) == digits && Math.Abs(p.Key.Length - key.Length) <= 2)
+        var near = fullNames.Where(p => string.Join("/", Regex.Matches(p.Key, @"\d+").Select(m => m.Value)) == digits && Math.Abs(p.Key.Length - key.Length) <= 2)
             .Select(p => (Entries: p.Value, Distance: EditDistance(p.Key, key), Length: Math.Max(p.Key.Length, key.Length))).Where(p => p.Distance <= 2 && 1f - (float)p.Distance / p.Length >= 0.9f).OrderBy(p => p.Distance).Take(2).ToArray();
         return near.Length == 0 || (near.Length != 1 && near[1].Distance <= near[0].Distance) ? null : near[0].Entries;
     }
@@ -226,16 +226,16 @@ internal sealed class ItemNameReader
             if (key.Length < 3 || confidence < (tooltip ? .65f : key.Length < 4 ? .7f : .8f) || ((tooltip || accurate) && text.Contains('@'))) continue;
             counts[key] = counts.GetValueOrDefault(key) + 1;
             if (!tooltip && key.Length < 4 && confidence < 0.9f && counts[key] < 2) continue;
-            var source2 = tooltip ? full : shortNames;
-            if (!source2.TryGetValue(key, out var found) && tooltip) { found = FullName(text); }
+            var names = tooltip ? fullNames : shortNames;
+            if (!names.TryGetValue(key, out var found) && tooltip) { found = FullName(text); }
             if (found == null)
             {
                 if (!tooltip && key.Length >= 6 && confidence >= .85f)
                 {
-                    var prefixes = source2.Where(p => p.Key.StartsWith(key, StringComparison.Ordinal) && p.Key.Length > key.Length && p.Key.Length <= key.Length + 4 && p.Key[key.Length..].All(char.IsLetter)).ToArray();
+                    var prefixes = names.Where(p => p.Key.StartsWith(key, StringComparison.Ordinal) && p.Key.Length > key.Length && p.Key.Length <= key.Length + 4 && p.Key[key.Length..].All(char.IsLetter)).ToArray();
                     if (prefixes.Length == 1) keyConflict = new Evidence(null, text, confidence, source, [area.Left, area.Top, area.Right, area.Bottom], prefixes[0].Value.Select(e => e.Id).ToArray());
                 }
-                var family = clean && !tooltip && key.Length >= 6 && confidence >= .85f && counts[key] >= 2 ? source2.Where(p => p.Key.Length == key.Length && p.Key.StartsWith(key[..3], StringComparison.Ordinal) && new string(p.Key.Where(char.IsDigit).ToArray()) == new string(key.Where(char.IsDigit).ToArray()) && p.Key.Zip(key).Count(pair => pair.First != pair.Second) == 1).ToArray() : [];
+                var family = clean && !tooltip && key.Length >= 6 && confidence >= .85f && counts[key] >= 2 ? names.Where(p => p.Key.Length == key.Length && p.Key.StartsWith(key[..3], StringComparison.Ordinal) && new string(p.Key.Where(char.IsDigit).ToArray()) == new string(key.Where(char.IsDigit).ToArray()) && p.Key.Zip(key).Count(pair => pair.First != pair.Second) == 1).ToArray() : [];
                 if (family.Length == 1)
                 {
                     found = family[0].Value;
@@ -244,12 +244,12 @@ internal sealed class ItemNameReader
                 else
                 {
                     var wider = !tooltip && key.Length >= 5 && confidence >= .85f && key.Any(char.IsDigit)
-                        ? source2.Where(p => p.Key.Length == key.Length + 1 && p.Key.StartsWith(key, StringComparison.Ordinal)).ToArray() : [];
+                        ? names.Where(p => p.Key.Length == key.Length + 1 && p.Key.StartsWith(key, StringComparison.Ordinal)).ToArray() : [];
                     if (wider.Length == 1) keyConflict = new Evidence(null, text, confidence, source, [area.Left, area.Top, area.Right, area.Bottom], wider[0].Value.Select(e => e.Id).ToArray());
                     // OCR can drop the label's last character (`Knive` → `Knives`).
                     // Accept it only for repeated confident reads without digits.
                     var inserted = !tooltip && key.Length >= 6 && !key.Any(char.IsDigit) && confidence >= .85f && counts[key] >= 2
-                        ? source2.Where(p => p.Key.Length == key.Length + 1 && p.Key.StartsWith(key, StringComparison.Ordinal)).ToArray() : [];
+                        ? names.Where(p => p.Key.Length == key.Length + 1 && p.Key.StartsWith(key, StringComparison.Ordinal)).ToArray() : [];
                     if (inserted.Length != 1) continue;
                     found = inserted[0].Value;
                 }
