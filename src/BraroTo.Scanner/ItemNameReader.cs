@@ -191,8 +191,7 @@ internal sealed class ItemNameReader
             using var bitmapOut = BitmapConverter.ToBitmap(padded);
             using var pix = PixConverter.ToPix(bitmapOut);
             using var page = activeEngine.Process(pix, tooltip ? PageSegMode.SingleBlock : PageSegMode.SingleLine);
-            var rawText = page.GetText();
-            var text = Regex.Replace(rawText, @"\s+", " ").Trim();
+            var text = Regex.Replace(page.GetText(), @"\s+", " ").Trim();
             var confidence = page.GetMeanConfidence();
             if (!tooltip)
             {
