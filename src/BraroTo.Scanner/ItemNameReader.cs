@@ -260,9 +260,9 @@ internal sealed class ItemNameReader
             if (!tooltip && text.Contains('@') && preferred != null)
             {
                 var prior = items.FirstOrDefault(i => i.Id == preferred);
-                var prefix = new string(text.Normalize(NormalizationForm.FormKC).ToLowerInvariant().Where(c => char.IsLetterOrDigit(c) || c == '@').ToArray());
+                var textKey = new string(text.Normalize(NormalizationForm.FormKC).ToLowerInvariant().Where(c => char.IsLetterOrDigit(c) || c == '@').ToArray());
                 var shortKey = prior == null ? "" : Key(prior.ShortName);
-                if (prefix.Length == shortKey.Length && prefix.Zip(shortKey).All(p => p.First == p.Second || p.First == '@' && char.IsDigit(p.Second)))
+                if (textKey.Length == shortKey.Length && textKey.Zip(shortKey).All(p => p.First == p.Second || p.First == '@' && char.IsDigit(p.Second)))
                     ocrId = preferred;
             }
             if (preferred != null && found.Any(e => e.Id == preferred)) ocrId = preferred;
